@@ -33,3 +33,27 @@ public sealed record LicenseSnapshot
     public bool IsOffline { get; init; }
     public string? ErrorCode { get; init; }
 }
+
+/// <summary>
+/// Reply of the activate and refresh functions; the client accepts it only with status "active".
+/// </summary>
+public sealed class LicenseTokenResponse
+{
+    public string LicenseToken { get; set; } = string.Empty;
+    public string LicenseType { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
+    /// <summary>
+    /// True when the server found this device already activated and handed back its token.
+    /// </summary>
+    public bool? Idempotent { get; set; }
+}
+
+/// <summary>
+/// Claims of a token whose signature has been verified against the embedded public key.
+/// </summary>
+public sealed record OfflineLicenseClaims(
+    string LicenseId,
+    string LicenseType,
+    string CustomerEmail,
+    string DeviceHash,
+    DateTimeOffset ExpiresAtUtc);
