@@ -11,7 +11,10 @@ namespace GalviVo.Licensing;
 /// </summary>
 public sealed class SupabaseLicenseApiClient : ILicenseApi, IDisposable
 {
-    public const string FunctionBaseUrl =
+    // LICENSE_FUNCTIONS_URL moves where the client talks, say to a local stand-in; every token
+    // still has to verify against the embedded key.
+    public static readonly string FunctionBaseUrl =
+        Environment.GetEnvironmentVariable("LICENSE_FUNCTIONS_URL") ??
         "https://licensing-project.example/functions/v1";
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);

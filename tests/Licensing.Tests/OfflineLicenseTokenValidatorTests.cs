@@ -24,7 +24,7 @@ public sealed class OfflineLicenseTokenValidatorTests : IDisposable
         Assert.Equal("token_signature_invalid", Code(otherServer.Token("hash", Now.AddDays(30))));
 
         var parts = _server.Token("hash", Now.AddDays(30)).Split('.');
-        var otherPayload = TestServer.Encode(new { license_id = "lic-1", license_type = "personal", customer_email = "user@example.com", device_hash = "other", exp = Now.AddDays(30).ToUnixTimeSeconds() });
+        var otherPayload = _server.Token("other", Now.AddDays(30)).Split('.')[1];
         Assert.Equal("token_signature_invalid", Code($"{parts[0]}.{otherPayload}.{parts[2]}"));
     }
 

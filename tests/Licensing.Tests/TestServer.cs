@@ -39,7 +39,7 @@ public sealed class TestServer : HttpMessageHandler
         return $"{signedPart}.{Base64Url.EncodeToString(signature)}";
     }
 
-    public static string Encode(object value) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(value));
+    private static string Encode(object value) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(value));
 
     public static HttpResponseMessage Json(HttpStatusCode status, string body) =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
