@@ -33,7 +33,7 @@ public sealed class OfflineLicenseTokenValidator : IDisposable
 
     public OfflineLicenseClaims Verify(string token, DateTimeOffset nowUtc, bool allowExpired)
     {
-        var parts = (token ?? string.Empty).Split('.');
+        var parts = token.Split('.');
         if (parts.Length != 3) throw new LicenseTokenException("token_malformed");
 
         OfflineLicenseClaims claims;
@@ -48,11 +48,13 @@ public sealed class OfflineLicenseTokenValidator : IDisposable
 
             using var payload = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1]));
             var root = payload.RootElement;
+            string Claim(string name) =>
+                root.GetProperty(name).GetString() ?? throw new LicenseTokenException("token_malformed");
             claims = new OfflineLicenseClaims(
-                root.GetProperty("license_id").GetString()!,
-                root.GetProperty("license_type").GetString()!,
-                root.GetProperty("customer_email").GetString()!,
-                root.GetProperty("device_hash").GetString()!,
+                Claim("license_id"),
+                Claim("license_type"),
+                Claim("customer_email"),
+                Claim("device_hash"),
                 DateTimeOffset.FromUnixTimeSeconds(root.GetProperty("exp").GetInt64()));
         }
         // JsonElement reports a missing claim or one of the wrong kind by these exceptions; they
@@ -63,8 +65,6 @@ public sealed class OfflineLicenseTokenValidator : IDisposable
             throw new LicenseTokenException("token_malformed");
         }
 
-        if (claims.LicenseId is null || claims.LicenseType is null || claims.CustomerEmail is null || claims.DeviceHash is null)
-            throw new LicenseTokenException("token_malformed");
         // Inclusive, like LicenseManager: a token expiring exactly now is already expired.
         if (!allowExpired && claims.ExpiresAtUtc <= nowUtc) throw new LicenseTokenException("token_expired");
         return claims;
