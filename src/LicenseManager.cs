@@ -171,8 +171,7 @@ public sealed class LicenseManager : IDisposable
             // local state but report the code.
             if (IsNetworkError(ex.Code))
             {
-                var localStatus = LocalState(state, claims, _utcNow());
-                return Snapshot(state, claims, localStatus, true, "license_offline_status");
+                return Snapshot(state, claims, LocalState(state, claims, _utcNow()), true, "license_offline_status");
             }
             return Snapshot(state, claims, LocalState(state, claims, _utcNow()), false, ex.Code);
         }
